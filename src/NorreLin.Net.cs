@@ -1,6 +1,9 @@
 using System;
+using System.Collections;
 using System.Collections.Specialized;
+using System.Reflection;
 using System.Text;
+using System.Xml;
 
 
 namespace NorreLin
@@ -200,12 +203,13 @@ namespace NorreLin
         public void AddDataField(string fieldName, LicenseKeyFieldType fieldType, int fieldBitSize, int startPos)
         {
             // ListDictionary.Add throws on a duplicate field name. Lookup is a linear scan.
+            startPos = ResolveStartPos(dataFields, startPos);
             dataFields.Add(fieldName, new DataField(fieldType, startPos, fieldBitSize));
         }
 
-        public bool EnumDataFields(int enumHandle, string fieldName, LicenseKeyFieldType fieldType, int fieldSize, int startPos)
+        public bool EnumDataFields(int enumHandle, out string fieldName, out LicenseKeyFieldType fieldType, out int fieldSize, out int startPos)
         {
-            return false;
+            return EnumFields(dataFields, enumHandle, out fieldName, out fieldType, out fieldSize, out startPos);
         }
 
         public int ValidationDataSize
@@ -229,12 +233,13 @@ namespace NorreLin
         public void AddValidationField(string fieldName, LicenseKeyFieldType fieldType, int fieldBitSize, int startPos)
         {
             // Duplicate validation field names throw, just as data field names do.
+            startPos = ResolveStartPos(validationFields, startPos);
             validationFields.Add(fieldName, new DataField(fieldType, startPos, fieldBitSize));
         }
 
-        public bool EnumValidationFields(int enumHandle, string fieldName, LicenseKeyFieldType fieldType, int fieldSize, int startPos)
+        public bool EnumValidationFields(int enumHandle, out string fieldName, out LicenseKeyFieldType fieldType, out int fieldSize, out int startPos)
         {
-            return false;
+            return EnumFields(validationFields, enumHandle, out fieldName, out fieldType, out fieldSize, out startPos);
         }
 
         public int SignatureSize
@@ -310,11 +315,80 @@ namespace NorreLin
 
         public void LoadXml(string xmlTemplate)
         {
+            // Malformed XML throws here.
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml(xmlTemplate);
+            XmlElement root = doc.DocumentElement;
+
+            // Everything goes through the properties and Add...Field methods, SignatureSize before
+            // the keys, so that their rules still hold.
+            foreach (string name in m_xmlProperties)
+            {
+                if (root[name] != null)
+                {
+                    PropertyInfo property = GetType().GetProperty(name);
+                    string text = root[name].InnerText;
+                    property.SetValue(this, property.PropertyType.IsEnum ? Enum.Parse(property.PropertyType, text) : Convert.ChangeType(text, property.PropertyType));
+                }
+            }
+
+            foreach (XmlElement field in root.SelectNodes("DataField|ValidationField"))
+            {
+                LicenseKeyFieldType fieldType = (LicenseKeyFieldType)Enum.Parse(typeof(LicenseKeyFieldType), field.GetAttribute("Type"));
+                int fieldSize = int.Parse(field.GetAttribute("Size"));
+                int startPos = int.Parse(field.GetAttribute("StartPos"));
+                if (field.Name == "DataField")
+                {
+                    AddDataField(field.GetAttribute("Name"), fieldType, fieldSize, startPos);
+                }
+                else
+                {
+                    AddValidationField(field.GetAttribute("Name"), fieldType, fieldSize, startPos);
+                }
+            }
+
+            if (root["PublicKey"] != null)
+            {
+                SetPublicKey(root["PublicKey"].InnerText);
+            }
+
+            if (root["PrivateKey"] != null)
+            {
+                SetPrivateKey(root["PrivateKey"].InnerText);
+            }
         }
 
         public string SaveXml(bool savePrivateKey)
         {
-            return null;
+            XmlDocument doc = new XmlDocument();
+            XmlElement root = (XmlElement)doc.AppendChild(doc.CreateElement("LicenseKeyTemplate"));
+
+            // Unset values (null, 0 or None) are left out.
+            foreach (string name in m_xmlProperties)
+            {
+                object value = GetType().GetProperty(name).GetValue(this);
+                if (value != null && !value.Equals(0) && !value.Equals(LicenseKeyEncoding.None))
+                {
+                    root.AppendChild(doc.CreateElement(name)).InnerText = value.ToString();
+                }
+            }
+
+            AppendXmlFields(root, "DataField", dataFields);
+            AppendXmlFields(root, "ValidationField", validationFields);
+
+            byte[] key = GetPublicKey();
+            if (key != null)
+            {
+                root.AppendChild(doc.CreateElement("PublicKey")).InnerText = Convert.ToBase64String(key);
+            }
+
+            key = savePrivateKey ? GetPrivateKey() : null;
+            if (key != null)
+            {
+                root.AppendChild(doc.CreateElement("PrivateKey")).InnerText = Convert.ToBase64String(key);
+            }
+
+            return doc.OuterXml;
         }
         #endregion
 
@@ -385,6 +459,60 @@ namespace NorreLin
         }
         #endregion
 
+        #region Private Methods
+        // -1 places a field right after the furthest field already in the list, at bit 0 for the
+        // first.
+        private static int ResolveStartPos(ListDictionary fields, int startPos)
+        {
+            if (startPos == -1)
+            {
+                startPos = 0;
+                foreach (DataField df in fields.Values)
+                {
+                    startPos = Math.Max(startPos, df.StartPos + df.Size);
+                }
+            }
+
+            return startPos;
+        }
+
+        // enumHandle counts from 0 in the order the fields were added; false past the last.
+        private static bool EnumFields(ListDictionary fields, int enumHandle, out string fieldName, out LicenseKeyFieldType fieldType, out int fieldSize, out int startPos)
+        {
+            foreach (DictionaryEntry entry in fields)
+            {
+                if (enumHandle-- == 0)
+                {
+                    DataField df = (DataField)entry.Value;
+                    fieldName = (string)entry.Key;
+                    fieldType = df.Type;
+                    fieldSize = df.Size;
+                    startPos = df.StartPos;
+                    return true;
+                }
+            }
+
+            fieldName = null;
+            fieldType = LicenseKeyFieldType.Raw;
+            fieldSize = 0;
+            startPos = 0;
+            return false;
+        }
+
+        private static void AppendXmlFields(XmlElement root, string elementName, ListDictionary fields)
+        {
+            foreach (DictionaryEntry entry in fields)
+            {
+                DataField df = (DataField)entry.Value;
+                XmlElement field = (XmlElement)root.AppendChild(root.OwnerDocument.CreateElement(elementName));
+                field.SetAttribute("Name", (string)entry.Key);
+                field.SetAttribute("Type", df.Type.ToString());
+                field.SetAttribute("Size", df.Size.ToString());
+                field.SetAttribute("StartPos", df.StartPos.ToString());
+            }
+        }
+        #endregion
+
         #region Private Variables
         private int m_version;
         private int m_numberOfGroups;
@@ -404,6 +532,9 @@ namespace NorreLin
         private PrivateKeyStore m_privateKey = new PrivateKeyStore();
         private KeyPairGenerator.SignatureAlgorithm m_sigKeyDesc;
         private int m_sigHalfDigestLength;
+
+        // The settings kept in XML, in the order they are saved and set back.
+        private static readonly string[] m_xmlProperties = { "Version", "NumberOfGroups", "CharactersPerGroup", "Encoding", "GroupSeparator", "Header", "Footer", "DataSize", "ValidationDataSize", "SignatureSize" };
         #endregion
     }
 
@@ -511,28 +642,7 @@ namespace NorreLin
         {
             DataField df = (DataField)m_licenseKeyTemplate.validationFields[fieldName];
 
-            // Writes at the field's start position inside the validation buffer.
-            m_keyValidationData.SeekFromBeginning(df.StartPos);
-
-            int bufLenInBits = buf.Length << 3;
-            // Longer input is cut to the field size. Shorter input is padded with zero bits. For
-            // example, a 40-bit field given 3 bytes gets 24 data bits and then 16 zero bits.
-            if (bufLenInBits >= df.Size)
-            {
-                m_keyValidationData.Write(buf, df.Size);
-            }
-            else
-            {
-                int remBits = df.Size - bufLenInBits;
-                byte[] fillerBuf = new byte[(remBits + 7) >> 3];
-                for (int counter = 0; counter < fillerBuf.Length; ++counter)
-                {
-                    fillerBuf[counter] = 0;
-                }
-
-                m_keyValidationData.Write(buf, bufLenInBits);
-                m_keyValidationData.Write(fillerBuf, remBits);
-            }
+            m_keyValidationData.WriteField(df, buf);
         }
 
         public void SetValidationData(string fieldName, int data)
@@ -561,23 +671,8 @@ namespace NorreLin
         {
             SignatureVerifier verifier = new SignatureVerifier();
 
-            BitBuffer digestBlock = new BitBuffer();
-            // Rounds the combined bit count up to whole bytes. For example, 50 data bits plus 20
-            // validation bits gives 72.
-            digestBlock.Init((m_licenseKeyTemplate.DataSize + m_licenseKeyTemplate.ValidationDataSize + 7) >> 3 << 3);
-            digestBlock.Rewind();
+            byte[] digest = BuildDigest(m_licenseKeyData);
 
-            // DataBlock + ValidationBlock
-            if (m_licenseKeyTemplate.DataSize > 0)
-            {
-                digestBlock.Write(m_licenseKeyData.GetBuffer(), m_licenseKeyTemplate.DataSize);
-            }
-
-            if (m_licenseKeyTemplate.ValidationDataSize > 0)
-            {
-                digestBlock.Write(m_keyValidationData.GetBuffer(), m_licenseKeyTemplate.ValidationDataSize);
-            }
-            
             // Rounds up to whole bytes, so 100 signature bits need 13 bytes.
             byte[] sigFromKey = new byte[(m_licenseKeyTemplate.SignatureSize + 7) >> 3];
 
@@ -593,10 +688,10 @@ namespace NorreLin
             sigFromKey_md.ZeroFill();
 
             // GetSignatureByteCount returns the half length chosen in SignatureSize. For example,
-            // size 100 with half length 54 is below 108, so the index is decremented by 46.
+            // size 100 with half length 54 is below 108, so 8 bits are dropped.
             if (m_licenseKeyTemplate.SignatureSize < m_licenseKeyTemplate.GetSignatureByteCount() << 1)
             {
-                verifier.DecrementBitIndex((uint)(m_licenseKeyTemplate.SignatureSize - m_licenseKeyTemplate.GetSignatureByteCount()));
+                verifier.DecrementBitIndex((uint)((m_licenseKeyTemplate.GetSignatureByteCount() << 1) - m_licenseKeyTemplate.SignatureSize));
             }
             else
             {
@@ -604,7 +699,30 @@ namespace NorreLin
             }
 
             verifier.SetPublicKey(m_licenseKeyTemplate.GetPublicKeyStore());
-            return verifier.Verify(digestBlock.GetBuffer(), sigFromKey_md.GetBuffer(), (uint)m_licenseKeyTemplate.SignatureSize);
+            return verifier.Verify(digest, sigFromKey_md.GetBuffer(), (uint)m_licenseKeyTemplate.SignatureSize);
+        }
+
+        // The signed block: data bits, then validation bits, zero-padded to whole bytes.
+        internal byte[] BuildDigest(BitBuffer licenseKeyData)
+        {
+            BitBuffer digestBlock = new BitBuffer();
+            // Rounds the combined bit count up to whole bytes. For example, 50 data bits plus 20
+            // validation bits gives 72.
+            digestBlock.Init((m_licenseKeyTemplate.DataSize + m_licenseKeyTemplate.ValidationDataSize + 7) >> 3 << 3);
+            digestBlock.Rewind();
+
+            // DataBlock + ValidationBlock
+            if (m_licenseKeyTemplate.DataSize > 0)
+            {
+                digestBlock.Write(licenseKeyData.GetBuffer(), m_licenseKeyTemplate.DataSize);
+            }
+
+            if (m_licenseKeyTemplate.ValidationDataSize > 0)
+            {
+                digestBlock.Write(m_keyValidationData.GetBuffer(), m_licenseKeyTemplate.ValidationDataSize);
+            }
+
+            return digestBlock.GetBuffer();
         }
 
         // Access Data fields from KeyData
