@@ -49,7 +49,7 @@ namespace NorreLin
 
             // Drops the same bits that IsLicenseKeyValid does.
             SignatureSigner signer = new SignatureSigner();
-            signer.DecrementBitIndex((uint)((m_licenseKeyTemplate.GetSignatureByteCount() << 1) - m_licenseKeyTemplate.SignatureSize));
+            signer.DecrementBitIndex((uint)((m_licenseKeyTemplate.GetSignatureHalfDigestLength() << 1) - m_licenseKeyTemplate.SignatureSize));
             signer.SetPrivateKey(m_licenseKeyTemplate.GetPrivateKeyStore());
             byte[] signature = signer.Sign(m_validator.BuildDigest(m_keyData), (uint)m_licenseKeyTemplate.SignatureSize);
 

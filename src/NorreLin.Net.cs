@@ -451,9 +451,9 @@ namespace NorreLin
         }
 
         /// <summary>
-        /// Returns the half digest length, not a byte count of the signature.
+        /// Returns the half digest length chosen by SignatureSize.
         /// </summary>
-        internal int GetSignatureByteCount()
+        internal int GetSignatureHalfDigestLength()
         {
             return m_sigHalfDigestLength;
         }
@@ -687,11 +687,11 @@ namespace NorreLin
             sigFromKey_md.SeekFromBeginning(m_licenseKeyTemplate.SignatureSize);
             sigFromKey_md.ZeroFill();
 
-            // GetSignatureByteCount returns the half length chosen in SignatureSize. For example,
-            // size 100 with half length 54 is below 108, so 8 bits are dropped.
-            if (m_licenseKeyTemplate.SignatureSize < m_licenseKeyTemplate.GetSignatureByteCount() << 1)
+            // The signature drops the bits by which it falls short of twice the half digest length.
+            // For example, size 100 with half length 54 is below 108, so 8 bits are dropped.
+            if (m_licenseKeyTemplate.SignatureSize < m_licenseKeyTemplate.GetSignatureHalfDigestLength() << 1)
             {
-                verifier.DecrementBitIndex((uint)((m_licenseKeyTemplate.GetSignatureByteCount() << 1) - m_licenseKeyTemplate.SignatureSize));
+                verifier.DecrementBitIndex((uint)((m_licenseKeyTemplate.GetSignatureHalfDigestLength() << 1) - m_licenseKeyTemplate.SignatureSize));
             }
             else
             {
