@@ -680,12 +680,12 @@ namespace NorreLin
             m_licenseKeyData.SeekFromBeginning(m_licenseKeyTemplate.DataSize);                        
             m_licenseKeyData.Read(sigFromKey, m_licenseKeyTemplate.SignatureSize);
 
-            BitBuffer sigFromKey_md = new BitBuffer();
-            sigFromKey_md.Init(sigFromKey, m_licenseKeyTemplate.SignatureSize);
+            BitBuffer sigFromKeyBuffer = new BitBuffer();
+            sigFromKeyBuffer.Init(sigFromKey, m_licenseKeyTemplate.SignatureSize);
 
             // Clears the unused bits after the signature in its last byte.
-            sigFromKey_md.SeekFromBeginning(m_licenseKeyTemplate.SignatureSize);
-            sigFromKey_md.ZeroFill();
+            sigFromKeyBuffer.SeekFromBeginning(m_licenseKeyTemplate.SignatureSize);
+            sigFromKeyBuffer.ZeroFill();
 
             // The signature drops the bits by which it falls short of twice the half digest length.
             // For example, size 100 with half length 54 is below 108, so 8 bits are dropped.
@@ -699,7 +699,7 @@ namespace NorreLin
             }
 
             verifier.SetPublicKey(m_licenseKeyTemplate.GetPublicKeyStore());
-            return verifier.Verify(digest, sigFromKey_md.GetBuffer(), (uint)m_licenseKeyTemplate.SignatureSize);
+            return verifier.Verify(digest, sigFromKeyBuffer.GetBuffer(), (uint)m_licenseKeyTemplate.SignatureSize);
         }
 
         // The signed block: data bits, then validation bits, zero-padded to whole bytes.
