@@ -621,17 +621,16 @@ namespace NorreLin
                     byte[] buf = Base32Decoder.BufFromKey(keyCopy, 0, keyCopy.Length);
                     // Reverses the bit order of the final decoded byte with the multiply-and-mask
                     // byte reversal, before the buffer is loaded.
-                    buf[buf.Length - 1] = (byte)(((buf[buf.Length - 1] * 0x0802lu & 0x22110lu) | (buf[buf.Length - 1] * 0x8020lu & 0x88440lu)) * 0x10101lu >> 16);
+                    buf[buf.Length - 1] = (byte)(((buf[buf.Length - 1] * 0x0802UL & 0x22110UL) | (buf[buf.Length - 1] * 0x8020UL & 0x88440UL)) * 0x10101UL >> 16);
                     // The bit length is the enum value times the character count, since the enum
                     // value is the bits per character. For example, Base32X with 5 groups of 5
                     // characters gives 5 * 5 * 5 = 125 bits.
                     m_licenseKeyData.Init(buf, (int)m_licenseKeyTemplate.KeyEncoding * m_licenseKeyTemplate.CharactersPerGroup * m_licenseKeyTemplate.NumberOfGroups);
                     break;
                 case LicenseKeyEncoding.Base64:
-                    byte[] buf1 = System.Convert.FromBase64String(keyCopy);
                     // Base64 carries 6 bits per character, so 4 groups of 8 characters give 6 * 8
                     // * 4 = 192 bits.
-                    m_licenseKeyData.Init(buf1, (int)m_licenseKeyTemplate.KeyEncoding * m_licenseKeyTemplate.CharactersPerGroup * m_licenseKeyTemplate.NumberOfGroups);
+                    m_licenseKeyData.Init(Convert.FromBase64String(keyCopy), (int)m_licenseKeyTemplate.KeyEncoding * m_licenseKeyTemplate.CharactersPerGroup * m_licenseKeyTemplate.NumberOfGroups);
                     break;
                 default:
                     throw new Exception();
