@@ -46,10 +46,6 @@ namespace NorreLin
         {
         }
 
-        ~LicenseKeyTemplate()
-        {
-        }
-
         #region Public Methods, Properties and Variables
         public int Version
         {
@@ -561,10 +557,6 @@ namespace NorreLin
             {
                 SetLicenseKey(_licenseKey);
             }
-        }
-
-        ~LicenseKeyValidator()
-        {
         }
 
         #region Public Methods, Properties and Variables
