@@ -78,10 +78,6 @@ namespace NorreLin
             {
                 int remBits = df.Size - bufLenInBits;
                 byte[] fillerBuf = new byte[(remBits + 7) >> 3];
-                for (int counter = 0; counter < fillerBuf.Length; ++counter)
-                {
-                    fillerBuf[counter] = 0;
-                }
 
                 Write(buf, bufLenInBits);
                 Write(fillerBuf, remBits);
